@@ -335,11 +335,9 @@ internal sealed class AnnotationToolbar : Border
         _background = Choice([SnapTray.UI.L.T("白色"), SnapTray.UI.L.T("黑色"), SnapTray.UI.L.T("透明"), SnapTray.UI.L.T("浅蓝")], 0, "capture.decoration.background");
         _background.SelectionChanged += (_, _) =>
         {
-            var d = _surface.Document.Decoration with { };
             // The index order must match the labels: white, black, transparent, light blue. The
-            // copy made by `with { }` leaves the document's decoration unchanged until
-            // SetDecoration.
-            d.Background = _background.SelectedIndex switch { 1 => "#000000", 2 => "#00000000", 3 => "#E7EEFF", _ => "#FFFFFF" };
+            // copy made by `with` leaves the document's decoration unchanged until SetDecoration.
+            var d = _surface.Document.Decoration with { Background = _background.SelectedIndex switch { 1 => "#000000", 2 => "#00000000", 3 => "#E7EEFF", _ => "#FFFFFF" } };
             ChangeDecoration(d);
         };
         appearance.Children.Add(Property("背景", _background));

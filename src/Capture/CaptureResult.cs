@@ -3,6 +3,8 @@ using System.Windows.Media.Imaging;
 
 namespace SnapTray.Capture;
 
+public enum CaptureAction { Copy, SaveOnly, SaveAs, Pin, Ocr, Scroll }
+
 /// <summary>
 /// Captured image, the chosen action and its integer-pixel screen region.
 /// </summary>

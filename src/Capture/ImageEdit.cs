@@ -3,6 +3,8 @@ using MC = System.Windows.Media.Color;
 
 namespace SnapTray.Capture;
 
+public enum AnnotationTool { Select, Crop, Rectangle, Ellipse, Line, Arrow, Pen, Highlighter, Text, Number, Mosaic, Cover }
+
 public sealed record Annotation(
     AnnotationTool Tool,
     Point[] Points,

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO;
 using SnapTray.UI;
 
 namespace SnapTray.Core;

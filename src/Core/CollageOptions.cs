@@ -1,5 +1,7 @@
 namespace SnapTray.Core;
 
+public enum CollageLayout { Vertical, Horizontal, Grid }
+
 /// <summary>
 /// Defaults give a vertical stack with a 16 px gap, original sizes, white background and centering.
 /// Columns matters only for grid layouts.

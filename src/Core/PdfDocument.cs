@@ -41,7 +41,7 @@ internal static class PdfDocument
             var start = stream.Position;
             encode(stream);
             var length = stream.Position - start;
-            Raw("");
+            Raw("\nendstream\nendobj\n");
             Object(id + 1, length.ToString(CultureInfo.InvariantCulture));
         }
         string Page(int i) => Invariant(firstPage + i * 2) + " 0 R";

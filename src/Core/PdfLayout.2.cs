@@ -42,7 +42,7 @@ public static class PdfLayout
                 continue;
             }
 
-            if (options.SplitLongImages && options.Layout is PdfLayoutMode.Auto or PdfLayoutMode.One && (double)source.Height / source.Width > 2.4)
+            if (options.SplitLongImages && options.Layout is PdfLayoutMode.Automatic or PdfLayoutMode.OnePerPage && (double)source.Height / source.Width > 2.4)
             {
                 bool landscape = options.Orientation == PdfOrientation.Landscape;
                 double pw = landscape ? A4Height : A4Width, ph = landscape ? A4Width : A4Height;
@@ -63,7 +63,7 @@ public static class PdfLayout
             // Two and Four take fewer images on the last page when too few remain.
             int count = options.Layout switch { PdfLayoutMode.Two => Math.Min(2, sources.Count - i), PdfLayoutMode.Four => Math.Min(4, sources.Count - i), _ => 1 };
             PdfPage? page = null;
-            if (options.Layout == PdfLayoutMode.Auto)
+            if (options.Layout == PdfLayoutMode.Automatic)
                 // Prefer four and keep a candidate only if every image stays readable; otherwise use two.
                 foreach (int candidate in new[] { 4, 2 })
                 {
@@ -74,7 +74,7 @@ public static class PdfLayout
                         if (selected.Images.Min(p => p.Width / sources[p.ImageIndex].Width) >= .45) { page = selected; count = candidate; break; }
                     }
                 }
-            // Under Auto, if neither candidate qualifies, count is still 1.
+            // Under Automatic, if neither candidate qualifies, count is still 1.
             Add(page ?? Best(sources, i, count, options.Orientation));
             i += count;
         }
@@ -84,7 +84,7 @@ public static class PdfLayout
     static PdfPage Best(IReadOnlyList<PdfSource> sources, int start, int count, PdfOrientation orientation)
     {
         PdfPage? result = null; double best = -1;
-        foreach (bool landscape in orientation == PdfOrientation.Auto ? new[] { false, true } : new[] { orientation == PdfOrientation.Landscape })
+        foreach (bool landscape in orientation == PdfOrientation.Automatic ? new[] { false, true } : new[] { orientation == PdfOrientation.Landscape })
             foreach (int columns in count == 2 ? new[] { 1, 2 } : new[] { count == 1 ? 1 : 2 })
             {
                 double pw = landscape ? A4Height : A4Width, ph = landscape ? A4Width : A4Height;

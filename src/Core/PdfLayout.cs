@@ -1,7 +1,7 @@
 namespace SnapTray.Core;
 
-public enum PdfLayoutMode { One, Automatic, Compare }
-public enum PdfQuality { Original, Standard, High, Lossless }
+public enum PdfLayoutMode { Automatic, OnePerPage, Two, Four, ImageSize }
+public enum PdfQuality { Lossless, High, Standard }
 public enum PdfOrientation { Automatic, Portrait, Landscape }
 
 public sealed record PdfSource(int Width, int Height);
@@ -14,5 +14,5 @@ public sealed record PdfOptions(
     bool SplitLongImages = false)
 {
     public static PdfOptions Standard => new(
-        PdfLayoutMode.One, PdfQuality.Lossless, PdfOrientation.Portrait, true);
+        PdfLayoutMode.OnePerPage, PdfQuality.Lossless, PdfOrientation.Portrait, true);
 }

@@ -1,17 +1,18 @@
-using Valdenia.Core;
-using Valdenia.Capture;
+using System.IO;
+using SnapTray.Core;
+using SnapTray.Capture;
 using System.Windows.Interop;
 using System.Drawing;
 using System.Windows;
-using Valdenia.UI;
+using SnapTray.UI;
 using System.Windows.Media.Imaging;
-using Valdenia.Native;
+using SnapTray.Native;
 using System.Collections.Generic;
 using System.Linq;
 using System.Diagnostics;
-using Valdenia.Licensing;
+using SnapTray.Licensing;
 
-namespace Valdenia;
+namespace SnapTray;
 /// <summary>
 /// Owns the tray icon, the global hotkeys and the open pin windows, and runs every capture. Dispose
 /// releases the hotkeys, the tray icon and its icon handle, and it is safe to call more than once.
@@ -231,7 +232,7 @@ public sealed class AppController : IDisposable
     }
     public void OpenTextTools(CaptureItem item, string mode, System.Windows.Window? owner = null)
     {
-        var window = new Valdenia.Intelligence.TextToolsWindow(Store.Load(item), DataRoot, mode, item.RecognizedText, w => EnsureFeature("table", w), w => EnsureFeature("ocrProof", w)); if (owner is not null) window.Owner = owner; window.ShowDialog(); var text = window.SearchText; if (text is not null && text != item.RecognizedText) { try { Store.SaveRecognizedText(item, text); Basket.Refresh(item.Id); } catch (Exception ex) { Notify(ex.Message); } }
+        var window = new SnapTray.Intelligence.TextToolsWindow(Store.Load(item), DataRoot, mode, item.RecognizedText, w => EnsureFeature("table", w), w => EnsureFeature("ocrProof", w)); if (owner is not null) window.Owner = owner; window.ShowDialog(); var text = window.SearchText; if (text is not null && text != item.RecognizedText) { try { Store.SaveRecognizedText(item, text); Basket.Refresh(item.Id); } catch (Exception ex) { Notify(ex.Message); } }
     }
     private readonly List<PinWindow> pins = new();
     /// <summary>

@@ -1,5 +1,5 @@
-using Valdenia.Native; using Valdenia.UI; using System.Runtime.InteropServices; using System.Security.Cryptography; using System.Text; using System.Windows; using System.Windows.Threading;
-namespace Valdenia; public static class Program { [STAThread] public static void Main(string[] args) {
+using System.IO; using SnapTray.Native; using SnapTray.UI; using System.Runtime.InteropServices; using System.Security.Cryptography; using System.Text; using System.Windows; using System.Windows.Threading;
+namespace SnapTray; public static class Program { [STAThread] public static void Main(string[] args) {
  // The licence mode chooses the data folder. A "--data-root" flag with no path after it throws.
  var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),Licensing.LicenseConfiguration.Load().Mode=="test"?"Valdenia.Test":"SnapTray.Desktop"); int r=Array.IndexOf(args,"--data-root"); if(r>=0){ if(r+1>=args.Length) throw new ArgumentException("--data-root needs a path"); root=Path.GetFullPath(args[r+1]); }
  // One instance runs per data root. The path is lower-cased, so paths that differ only in case
