@@ -11,6 +11,7 @@ using SnapTray.UI;
 
 namespace SnapTray.Intelligence;
 
+public sealed record OcrWord(string Text, int X, int Y, int Width, int Height, float Confidence);
 public sealed record OcrResult(string Text, IReadOnlyList<OcrWord> Words, float Confidence);
 
 public sealed class OcrService
