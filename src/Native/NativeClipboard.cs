@@ -26,7 +26,7 @@ public static class NativeClipboard
     {
         if (Clipboard.ContainsFileDropList()) return new ClipboardImageData(Clipboard.GetFileDropList().Cast<string>().ToArray(), null);
         var image = Clipboard.ContainsImage() ? Clipboard.GetImage() : null;
-        image?.Freeze();
+        if (image is { CanFreeze: true }) image.Freeze();
         return new ClipboardImageData([], image);
     });
     private static T Retry<T>(Func<T> action)
