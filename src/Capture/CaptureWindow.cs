@@ -44,7 +44,7 @@ public sealed class CaptureWindow : Window
         var root = new Grid();
         root.Children.Add(surface); root.Children.Add(layer);
         Content = root;
-        if (windowMode) { CollectWindows(ownWindows); surface.SnapAt = point => windows.FirstOrDefault(r => r.Contains(point)) is { IsEmpty: false } r ? r : null; }
+        if (windowMode) { CollectWindows(ownWindows); surface.SnapAt = point => windows.Where(r => r.Contains(point)).Select(r => (Rect?)r).FirstOrDefault(); }
         if (colorOnly)
             surface.ColorPicked += color =>
             {
