@@ -1,6 +1,6 @@
 // Stand-in for the Tesseract wrapper library: only the members OcrService calls. The recognition is
-// handed on to the tesseract command-line program (on PATH), whose TSV output becomes the page's
-// text, words, boxes and confidences.
+// handed on to the tesseract command-line program (on PATH): its text output becomes the page's
+// text, and its TSV output the words, boxes and confidences.
 using System.Diagnostics;
 using System.Globalization;
 
@@ -34,7 +34,7 @@ public sealed class TesseractEngine : IDisposable
 
     public bool SetVariable(string name, string value) { variables[name] = value; return true; }
 
-    /// <summary>Runs "tesseract image out tsv" in a temporary folder and reads out.tsv.</summary>
+    /// <summary>Runs tesseract in a temporary folder, asking for out.txt and out.tsv, and reads both.</summary>
     public Page Process(Pix image, PageSegMode pageSegMode)
     {
         var folder = Path.Combine(Path.GetTempPath(), "tesseract-" + Guid.NewGuid().ToString("N"));
@@ -43,17 +43,17 @@ public sealed class TesseractEngine : IDisposable
         {
             var input = Path.Combine(folder, "image.png");
             File.WriteAllBytes(input, image.Data);
-            var start = new ProcessStartInfo("tesseract") { RedirectStandardError = true, RedirectStandardOutput = true, UseShellExecute = false };
+            var start = new ProcessStartInfo("tesseract") { RedirectStandardError = true, RedirectStandardOutput = true, UseShellExecute = false, CreateNoWindow = true };
             foreach (var argument in new[] { input, Path.Combine(folder, "out"), "--tessdata-dir", dataPath, "-l", language, "--oem", engineMode, "--psm", ((int)pageSegMode).ToString(CultureInfo.InvariantCulture) })
                 start.ArgumentList.Add(argument);
             foreach (var (name, value) in variables) { start.ArgumentList.Add("-c"); start.ArgumentList.Add(name + "=" + value); }
-            start.ArgumentList.Add("tsv");
+            foreach (var output in new[] { "tessedit_create_txt=1", "tessedit_create_tsv=1" }) { start.ArgumentList.Add("-c"); start.ArgumentList.Add(output); }
             using var process = System.Diagnostics.Process.Start(start) ?? throw new InvalidOperationException("tesseract did not start");
             var errors = process.StandardError.ReadToEndAsync();
             process.StandardOutput.ReadToEnd();
             process.WaitForExit();
             if (process.ExitCode != 0) throw new InvalidOperationException("tesseract failed: " + errors.Result);
-            return new Page(File.ReadAllLines(Path.Combine(folder, "out.tsv")));
+            return new Page(File.ReadAllText(Path.Combine(folder, "out.txt")), File.ReadAllLines(Path.Combine(folder, "out.tsv")));
         }
         finally { Directory.Delete(folder, true); }
     }
@@ -61,39 +61,29 @@ public sealed class TesseractEngine : IDisposable
     public void Dispose() { }
 }
 
-/// <summary>One recognized word with the block, paragraph and line it belongs to.</summary>
-internal sealed record TsvWord(int Block, int Paragraph, int Line, Rect Box, float Confidence, string Text);
+/// <summary>One recognized word with its box and confidence.</summary>
+internal sealed record TsvWord(Rect Box, float Confidence, string Text);
 
 public sealed class Page : IDisposable
 {
     internal List<TsvWord> Words { get; } = [];
+    private readonly string text;
 
     /// <summary>Columns: level page block par line word left top width height conf text; level 5 is a word.</summary>
-    internal Page(IEnumerable<string> tsv)
+    internal Page(string text, IEnumerable<string> tsv)
     {
+        this.text = text;
         foreach (var line in tsv.Skip(1))
         {
             var c = line.Split('\t');
             if (c.Length < 12 || c[0] != "5" || string.IsNullOrWhiteSpace(c[11])) continue;
             int N(int i) => int.Parse(c[i], CultureInfo.InvariantCulture);
-            Words.Add(new(N(2), N(3), N(4), new Rect(N(6), N(7), N(8), N(9)), float.Parse(c[10], CultureInfo.InvariantCulture), c[11]));
+            Words.Add(new(new Rect(N(6), N(7), N(8), N(9)), float.Parse(c[10], CultureInfo.InvariantCulture), c[11]));
         }
     }
 
-    /// <summary>Words of a line are joined by spaces, lines by a line break, and paragraphs by an empty line.</summary>
-    public string GetText()
-    {
-        var text = new System.Text.StringBuilder();
-        TsvWord? previous = null;
-        foreach (var word in Words)
-        {
-            if (previous is not null)
-                text.Append(previous.Block != word.Block || previous.Paragraph != word.Paragraph ? "\n\n" : previous.Line != word.Line ? "\n" : " ");
-            text.Append(word.Text);
-            previous = word;
-        }
-        return text.Length == 0 ? "" : text.Append('\n').ToString();
-    }
+    /// <summary>The text as tesseract writes it (out.txt).</summary>
+    public string GetText() => text;
 
     /// <summary>The mean of the word confidences, from 0 to 1.</summary>
     public float GetMeanConfidence() => Words.Count == 0 ? 0 : Words.Average(w => Math.Max(0, w.Confidence)) / 100f;
