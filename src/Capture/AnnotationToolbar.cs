@@ -284,8 +284,11 @@ internal sealed class AnnotationToolbar : Border
                 Child = picker
             }
         };
-        // StaysOpen false closes the palette on an outside click. Opening it moves focus to the
-        // hex box so a value can be typed straight away.
+        // StaysOpen false closes the palette on an outside click. While it is open the color button
+        // takes no clicks, so a click on it only closes the palette instead of reopening it.
+        // Opening it moves focus to the hex box so a value can be typed straight away.
+        _palette.Opened += (_, _) => color.IsHitTestVisible = false;
+        _palette.Closed += (_, _) => color.IsHitTestVisible = true;
         color.Click += (_, _) => { _palette.IsOpen = !_palette.IsOpen; if (_palette.IsOpen) _hex.Focus(); };
         _hex.KeyDown += (_, e) => { if (e.Key == Key.Enter) { ApplyHex(); e.Handled = true; } else if (e.Key == Key.Escape) { _palette.IsOpen = false; color.Focus(); e.Handled = true; } };
         // Escape from anywhere inside the palette closes it and returns focus to the color button.

@@ -62,7 +62,7 @@ public static class CapturePreferences
                 }
                 Current = Validate(stored.Values);
             }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or ArgumentException)
+            catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or JsonException or ArgumentException)
             {
                 // Blocks saving, so the unreadable file is kept rather than overwritten by
                 // defaults.

@@ -49,6 +49,9 @@ public class SettingsTests
         Assert.NotNull(CapturePreferences.LoadWarning);
         Assert.Equal(3, CapturePreferences.Current.Width);
         Assert.Equal("{ broken", File.ReadAllText(path));
+        File.WriteAllText(path, "{\"Version\":2,\"Values\":{}}");
+        CapturePreferences.Configure(folder.Root);
+        Assert.NotNull(CapturePreferences.LoadWarning);
         CapturePreferences.Configure(Path.Combine(folder.Root, "fresh"));
         Assert.Null(CapturePreferences.LoadWarning);
     }
