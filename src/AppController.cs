@@ -176,17 +176,17 @@ public sealed class AppController : IDisposable
     /// </summary>
     private static DesktopFrame FreezeDesktop(string mode, bool includeOwn, Window[] visible, bool includePointer, Int32Rect? region)
     {
-        var hidden = new List<PinWindow>();
+        var capturable = new List<PinWindow>();
         try
         {
-            if (includeOwn) foreach (var w in visible.OfType<PinWindow>()) if (w.AllowFrameCapture()) hidden.Add(w);
-            if (hidden.Count > 0) DesktopCapture.Flush();
+            if (includeOwn) foreach (var w in visible.OfType<PinWindow>()) if (w.AllowFrameCapture()) capturable.Add(w);
+            if (capturable.Count > 0) DesktopCapture.Flush();
             return region is { } r ? new DesktopFrame(DesktopCapture.Region(r, includePointer, includeOwn), r) : DesktopCapture.Get(mode == "full", includePointer, includeOwn);
         }
         finally
         {
             Exception? restore = null;
-            foreach (var windows in hidden) try { windows.RestoreFrameProtection(); } catch (Exception ex) { restore = ex; }
+            foreach (var pin in capturable) try { pin.RestoreFrameProtection(); } catch (Exception ex) { restore = ex; }
             if (restore is not null) throw restore;
         }
     }

@@ -67,17 +67,17 @@ internal sealed class AnnotationToolbar : Border
         {
             var tools = Children[0];
             var properties = Children[1];
-            // The local is true when the combined width overflows, which is the stacked case from
+            // The children are stacked when the combined width overflows, the same test as in
             // MeasureOverride. DesiredSize here comes from whichever Measure pass ran last.
-            var inline = tools.DesiredSize.Width + Gap + properties.DesiredSize.Width > finalSize.Width;
-            var toolsHeight = inline ? tools.DesiredSize.Height : finalSize.Height;
+            var stacked = tools.DesiredSize.Width + Gap + properties.DesiredSize.Width > finalSize.Width;
+            var toolsHeight = stacked ? tools.DesiredSize.Height : finalSize.Height;
             tools.Arrange(new Rect(0, 0, tools.DesiredSize.Width, toolsHeight));
             // Children[1] is always right-aligned. With a final width of 400 and a desired width
             // of 180 it starts at x 220, and Math.Max keeps x at 0 when it is wider than the
             // panel. When stacked it sits Gap below the first child; side by side, both take the
             // full height.
-            properties.Arrange(new Rect(Math.Max(0, finalSize.Width - properties.DesiredSize.Width), inline ? toolsHeight + Gap : 0,
-                properties.DesiredSize.Width, inline ? properties.DesiredSize.Height : finalSize.Height));
+            properties.Arrange(new Rect(Math.Max(0, finalSize.Width - properties.DesiredSize.Width), stacked ? toolsHeight + Gap : 0,
+                properties.DesiredSize.Width, stacked ? properties.DesiredSize.Height : finalSize.Height));
             return finalSize;
         }
     }
@@ -632,11 +632,11 @@ internal sealed class AnnotationToolbar : Border
         _undo.IsEnabled = _surface.Document.CanUndo && !_busy; _redo.IsEnabled = _surface.Document.CanRedo && !_busy;
         // ItemStatus lets assistive technology announce which tool is selected.
         foreach (var pair in _toolButtons) { var selected = pair.Key == _surface.Tool; pair.Value.Background = selected ? SelectedBackground : Brushes.Transparent; pair.Value.BorderBrush = selected ? SelectedEdge : Brushes.Transparent; AutomationProperties.SetItemStatus(pair.Value, selected ? SnapTray.UI.L.T("已选择") : ""); }
-        var selected2 = _surface.Document.Items.FirstOrDefault(a => a.Id == _surface.SelectedId);
+        var selectedItem = _surface.Document.Items.FirstOrDefault(a => a.Id == _surface.SelectedId);
         // With Select active and an item selected, the property groups follow that item's tool, so
         // selecting an arrow shows the width choice. The ratio group below checks the active tool
         // instead.
-        var toolbarMode = _surface.Tool == AnnotationTool.Select && selected2 != null ? selected2.Tool : _surface.Tool;
+        var toolbarMode = _surface.Tool == AnnotationTool.Select && selectedItem != null ? selectedItem.Tool : _surface.Tool;
         // Every tool that can be current, or be the Tool of a document item, needs an entry in
         // _toolButtons, or this indexer throws.
         _toolName.Text = AutomationProperties.GetName(_toolButtons[toolbarMode]);

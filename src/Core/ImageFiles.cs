@@ -148,33 +148,33 @@ public static class ImageFiles
                 throw new ArgumentOutOfRangeException(nameof(options), L.T("缩放后的图片过大。"));
             }
             CheckSize(width, (int)height);
-            return (width, (int)height);
+            return (Width: width, Height: (int)height);
         }).ToArray();
-        var maxWidth = sizes.Max(x => x.Item1);
-        var maxHeight = sizes.Max(x => x.Item2);
+        var maxWidth = sizes.Max(x => x.Width);
+        var maxHeight = sizes.Max(x => x.Height);
         // Clamped so that 2 images with 5 columns produce a canvas only 2 cells wide.
         var columns = Math.Min(options.Columns, images.Count);
         // Ceiling division: 5 images in 2 columns give 3 rows.
         var rows = (images.Count - 1) / columns + 1;
         // Grid example: 3 columns, widest image 800, gap 16 gives 3*800 + 2*16 = 2432.
-        var width2 = options.Layout switch
+        var canvasWidth = options.Layout switch
         {
-            CollageLayout.Vertical => (long)maxWidth,
-            CollageLayout.Horizontal => sizes.Sum(static x => (long)x.Item1) + (long)options.Gap * (images.Count - 1),
+            CollageLayout.Vertical => maxWidth,
+            CollageLayout.Horizontal => sizes.Sum(static x => (long)x.Width) + (long)options.Gap * (images.Count - 1),
             _ => (long)columns * maxWidth + (long)(columns - 1) * options.Gap
         };
-        var height2 = options.Layout switch
+        var canvasHeight = options.Layout switch
         {
-            CollageLayout.Vertical => sizes.Sum(static x => (long)x.Item2) + (long)options.Gap * (images.Count - 1),
-            CollageLayout.Horizontal => (long)maxHeight,
+            CollageLayout.Vertical => sizes.Sum(static x => (long)x.Height) + (long)options.Gap * (images.Count - 1),
+            CollageLayout.Horizontal => maxHeight,
             _ => (long)rows * maxHeight + (long)(rows - 1) * options.Gap
         };
-        if (width2 > MaximumEdge || height2 > MaximumEdge)
+        if (canvasWidth > MaximumEdge || canvasHeight > MaximumEdge)
         {
             throw new ArgumentOutOfRangeException(nameof(options), L.T("拼图尺寸超限，请减少图片或选择缩放。"));
         }
-        CheckSize((int)width2, (int)height2);
-        return Draw((int)width2, (int)height2, background, context =>
+        CheckSize((int)canvasWidth, (int)canvasHeight);
+        return Draw((int)canvasWidth, (int)canvasHeight, background, context =>
         {
             // Centering uses integer division, so an odd excess puts the extra pixel after the
             // image.
@@ -187,22 +187,22 @@ public static class ImageFiles
                 int x, y;
                 if (options.Layout == CollageLayout.Vertical)
                 {
-                    x = Extra(maxWidth - size.Item1);
+                    x = Extra(maxWidth - size.Width);
                     y = offset;
-                    offset += size.Item2 + options.Gap;
+                    offset += size.Height + options.Gap;
                 }
                 else if (options.Layout == CollageLayout.Horizontal)
                 {
                     x = offset;
-                    y = Extra(maxHeight - size.Item2);
-                    offset += size.Item1 + options.Gap;
+                    y = Extra(maxHeight - size.Height);
+                    offset += size.Width + options.Gap;
                 }
                 else
                 {
-                    x = i % columns * (maxWidth + options.Gap) + Extra(maxWidth - size.Item1);
-                    y = i / columns * (maxHeight + options.Gap) + Extra(maxHeight - size.Item2);
+                    x = i % columns * (maxWidth + options.Gap) + Extra(maxWidth - size.Width);
+                    y = i / columns * (maxHeight + options.Gap) + Extra(maxHeight - size.Height);
                 }
-                context.DrawImage(images[i], new Rect(x, y, size.Item1, size.Item2));
+                context.DrawImage(images[i], new Rect(x, y, size.Width, size.Height));
             }
         });
     }

@@ -16,8 +16,8 @@ internal static class PdfDocument
     internal static void Write(Stream destination, CaptureStore store,
         IReadOnlyList<CaptureItem> items, PdfOptions options, CancellationToken token)
     {
-        var source = items.Select(i => new PdfSource(i.Width, i.Height)).ToArray();
-        var pages = PdfLayout.Create(source, options);
+        var sources = items.Select(i => new PdfSource(i.Width, i.Height)).ToArray();
+        var pages = PdfLayout.Create(sources, options);
         static string F(double value) =>
             value.ToString("0.######", CultureInfo.InvariantCulture);
 

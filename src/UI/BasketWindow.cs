@@ -191,7 +191,7 @@ public sealed partial class BasketWindow:Window{
  /// The preview panel needs both room (content at least 990 px wide) and exactly one selected item.
  /// Otherwise its column collapses to zero width.
  /// </summary>
- void ResponsiveLayout(){bool editing=contentRoot.ActualWidth>=990&&Selected().Count==1;previewPanel.Visibility=editing?Visibility.Visible:Visibility.Collapsed;previewColumn.Width=editing?new GridLength(320):new GridLength(0);ResizeCards();}
+ void ResponsiveLayout(){bool showPreview=contentRoot.ActualWidth>=990&&Selected().Count==1;previewPanel.Visibility=showPreview?Visibility.Visible:Visibility.Collapsed;previewColumn.Width=showPreview?new GridLength(320):new GridLength(0);ResizeCards();}
  /// <summary>
  /// Fits as many columns of at least 258 px as the width allows, then stretches cards to share the
  /// space. For example, a 1000 px list with a 17 px scrollbar leaves 959 px, which gives 3 columns
@@ -255,7 +255,7 @@ public sealed partial class BasketWindow:Window{
  /// reports the failing item's title (or its id if the item is gone), the inner error, and the
  /// files already written.
  /// </summary>
- async void Work(Func<Task> work){if(busy)return;busy=true;UpdateActions();try{await work();}catch(BatchExportException failed){CaptureItem? failedItem=app.Store.Items.FirstOrDefault(i=>i.Id==failed.FailedItemId);string detail=$"{failed.Message}\n{failedItem?.Title??failed.FailedItemId}\n{failed.InnerException?.Message}\n{string.Join("\n",failed.CompletedPaths)}";Notify(detail);Theme.Error(this,new IOException(detail));}catch(Exception ex){Notify(ex.Message);Theme.Error(this,ex);}finally{busy=false;Refresh();}}
+ async void Work(Func<Task> work){if(busy)return;busy=true;UpdateActions();try{await work();}catch(BatchExportException failed){CaptureItem? failedItem=app.Store.Items.FirstOrDefault(i=>i.Id==failed.FailedItemId);string message=$"{failed.Message}\n{failedItem?.Title??failed.FailedItemId}\n{failed.InnerException?.Message}\n{string.Join("\n",failed.CompletedPaths)}";Notify(message);Theme.Error(this,new IOException(message));}catch(Exception ex){Notify(ex.Message);Theme.Error(this,ex);}finally{busy=false;Refresh();}}
  /// <summary>
  /// Runs without being awaited. Any failure is ignored and leaves the previous tooltip.
  /// </summary>
@@ -271,18 +271,18 @@ public sealed partial class BasketWindow:Window{
  /// </summary>
  void Copy(bool files){if(!Need())return;var chosen=Selected();Work(async()=>{var paths=await Task.Run(()=>app.Store.CreateCopySnapshot(chosen));NativeClipboard.WriteFiles(paths,!files&&chosen.Count==1?app.Store.Load(chosen[0]):null);Notify(L.T("已复制")+" "+chosen.Count+" · "+L.T(chosen.Count>1||files?"独立图片文件":"图片"));});}
  void Import(){var dialog=new Microsoft.Win32.OpenFileDialog{Multiselect=true,Filter="Images|*.png;*.jpg;*.jpeg;*.bmp;*.webp;*.tif;*.tiff"};if(dialog.ShowDialog(this)==true)ImportFiles(dialog.FileNames);}
- void ImportFiles(string[] files)=>Work(async()=>{int count=0;List<string> errors=[];
+ void ImportFiles(string[] files)=>Work(async()=>{int imported=0;List<string> errors=[];
   // A failing file is recorded and skipped, so the rest still import. The count covers successes
   // only.
-  foreach(string file in files){try{await Task.Run(()=>app.Store.Add(ImageFiles.Load(file),Path.GetFileNameWithoutExtension(file)));count++;}catch(Exception ex){errors.Add(Path.GetFileName(file)+": "+ex.Message);}}
-  Notify(L.T("已导入")+" "+count+(errors.Count>0?"\n"+string.Join("\n",errors):""));});
+  foreach(string file in files){try{await Task.Run(()=>app.Store.Add(ImageFiles.Load(file),Path.GetFileNameWithoutExtension(file)));imported++;}catch(Exception ex){errors.Add(Path.GetFileName(file)+": "+ex.Message);}}
+  Notify(L.T("已导入")+" "+imported+(errors.Count>0?"\n"+string.Join("\n",errors):""));});
  /// <summary>
  /// Files on the clipboard take precedence over a bitmap. Either way the view switches to the
  /// active gallery and the search is cleared, so the imported item is visible.
  /// </summary>
  void Paste(){if(busy)return;try{var data=ClipboardReader();
    if(data.Files.Length>0){trash=false;search.Clear();ImportFiles(data.Files);}
-   else if(data.Image!=null){var copied=app.Store.Add(data.Image,L.T("粘贴图片"));trash=false;search.Clear();Refresh(copied.Id);}
+   else if(data.Image!=null){var pasted=app.Store.Add(data.Image,L.T("粘贴图片"));trash=false;search.Clear();Refresh(pasted.Id);}
    else Notify(L.T("剪贴板中没有图片。"));}catch(Exception ex){Theme.Error(this,ex);}}
  /// <summary>
  /// The stored image changes only when the editor confirms and returns a result.

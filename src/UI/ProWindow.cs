@@ -43,9 +43,9 @@ internal sealed class ProWindow : Window
         panel.Children.Add(Theme.Text("高级 PDF、网格拼图、图片外观、OCR 对照与搜索，以及 Windows 表格功能。", 14, false));
         panel.Children.Add(status);
         AutomationProperties.SetAutomationId(status, "ProStatus");
-        WrapPanel uiBuild = new();
-        panel.Children.Add(uiBuild);
-        trial = Add(uiBuild, "开启 14 天免费试用", () =>
+        WrapPanel offer = new();
+        panel.Children.Add(offer);
+        trial = Add(offer, "开启 14 天免费试用", () =>
         {
             // True closes the window. False only refreshes the state. Any exception shows the
             // generic network message.
@@ -53,7 +53,7 @@ internal sealed class ProWindow : Window
             catch { ShowError(); }
         }, "StartProTrial", true);
         // Open swallows launch failures and shows the generic error instead.
-        buy = Add(uiBuild, "购买 Pro · US$19", () => Open(license.Configuration.PurchasePageUrl(L.Language)),
+        buy = Add(offer, "购买 Pro · US$19", () => Open(license.Configuration.PurchasePageUrl(L.Language)),
             "BuyPro");
         panel.Children.Add(Theme.Text(string.Format(
             L.T("无需账号或绑卡。一次付款，两端共用 {0} 个安装位置；已购 Pro 功能长期使用，含兼容与修复更新，不自动续费。"),

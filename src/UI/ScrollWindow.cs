@@ -91,12 +91,12 @@ public sealed class ScrollWindow : Window
                 first = false;
                 // Add and Result both run on the worker thread. busy ensures the stitcher is never
                 // used by two callers at once.
-                var accepted = await System.Threading.Tasks.Task.Run(() => { var (ok, code) = stitcher.Add(frame); return (ok, code, ok ? stitcher.Result() : null); });
+                var accepted = await System.Threading.Tasks.Task.Run(() => { var (ok, code) = stitcher.Add(frame); return (ok, code, Image: ok ? stitcher.Result() : null); });
                 if (closed) return;
                 if (accepted.ok)
                 {
-                    preview.Source = accepted.Item3;
-                    status.Text = $"{L.T("已采集")} {stitcher.Frames} · {accepted.Item3!.PixelHeight} px";
+                    preview.Source = accepted.Image;
+                    status.Text = $"{L.T("已采集")} {stitcher.Frames} · {accepted.Image!.PixelHeight} px";
                 }
                 else if (accepted.code is "overlap" or "limit" or "size")
                 {
