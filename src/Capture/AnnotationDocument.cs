@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Media.Imaging;
+using SnapTray.Core;
 
 namespace SnapTray.Capture;
 
@@ -32,8 +33,8 @@ public sealed class AnnotationDocument
     {
         // Each side must be 1 to 30,000 px and the area at most 64,000,000, so 10,000 × 7,000 is
         // rejected even though both sides pass.
-        if (source.PixelWidth < 1 || source.PixelHeight < 1 || source.PixelWidth > 30000 ||
-            source.PixelHeight > 30000 || (long)source.PixelWidth * source.PixelHeight > 64_000_000)
+        if (source.PixelWidth < 1 || source.PixelHeight < 1 || source.PixelWidth > ImageFiles.MaximumEdge ||
+            source.PixelHeight > ImageFiles.MaximumEdge || (long)source.PixelWidth * source.PixelHeight > ImageFiles.MaximumPixels)
             throw new ArgumentOutOfRangeException(nameof(source), "Image exceeds 30,000 px / 64,000,000 pixels.");
         Source = source;
         // With selected false the selection starts empty, so IsModified is true from the start

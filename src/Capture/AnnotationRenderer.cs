@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using SnapTray.Core;
 
 namespace SnapTray.Capture;
 
@@ -30,7 +31,7 @@ public static class AnnotationRenderer
         int shadow = deco.Shadow ? 18 : 0;
         // Overflow throws instead of wrapping. The limits match the document constructor.
         int width = checked(crop.Width + 2 * padding + shadow), height = checked(crop.Height + 2 * padding + shadow);
-        if (width > 30000 || height > 30000 || (long)width * height > 64_000_000)
+        if (width > ImageFiles.MaximumEdge || height > ImageFiles.MaximumEdge || (long)width * height > ImageFiles.MaximumPixels)
             throw new InvalidOperationException("Image exceeds 30,000 px / 64,000,000 pixels.");
         var visual = new DrawingVisual();
         using (DrawingContext dc = visual.RenderOpen())

@@ -23,8 +23,8 @@ internal static class PdfDocument
 
         using var stream = new LimitedStream(destination, token);
         var offsets = new List<long> { 0 }; // xref object 0
-        int firstPage = 3 + items.Count * (options.Quality == PdfQuality.Lossless ? 4 : 2);
         int stride = options.Quality == PdfQuality.Lossless ? 4 : 2;
+        int firstPage = 3 + items.Count * stride;
         void Raw(string text) => stream.Write(Encoding.ASCII.GetBytes(text));
         void Begin(int id)
         {

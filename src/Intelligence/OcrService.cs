@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using Tesseract;
+using SnapTray.Core;
 using SnapTray.UI;
 
 namespace SnapTray.Intelligence;
@@ -30,7 +31,7 @@ public sealed class OcrService
         // thread.
         if (!image.IsFrozen) { image = image.Clone(); image.Freeze(); }
         // The long cast keeps the pixel-count product from overflowing int.
-        if ((long)image.PixelWidth * image.PixelHeight > 64_000_000 || image.PixelWidth > 30_000 || image.PixelHeight > 30_000)
+        if ((long)image.PixelWidth * image.PixelHeight > ImageFiles.MaximumPixels || image.PixelWidth > ImageFiles.MaximumEdge || image.PixelHeight > ImageFiles.MaximumEdge)
             throw new InvalidOperationException(L.T("图片过大，请裁剪后再识别。"));
         // Both models are required because the engine loads "chi_sim+eng".
         if (!File.Exists(Path.Combine(modelDirectory, "eng.traineddata")) || !File.Exists(Path.Combine(modelDirectory, "chi_sim.traineddata")))
@@ -98,7 +99,7 @@ public sealed class OcrService
         }
         int w = image.PixelWidth, h = image.PixelHeight;
         // An oversized image returns no lines rather than throwing.
-        if ((long)w * h > 64_000_000) return new TableLines(Array.Empty<int>(), Array.Empty<int>());
+        if ((long)w * h > ImageFiles.MaximumPixels) return new TableLines(Array.Empty<int>(), Array.Empty<int>());
         var bgra = new System.Windows.Media.Imaging.FormatConvertedBitmap(image, System.Windows.Media.PixelFormats.Bgra32, null, 0);
         bgra.Freeze();
         int stride = checked(w * 4); var pixels = new byte[checked(stride * h)];

@@ -1,5 +1,6 @@
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using SnapTray.Core;
 namespace SnapTray.Native;
 
 /// <summary>
@@ -32,7 +33,7 @@ public sealed class ScrollStitcher
     }
     public (bool Changed,string Reason) Add(BitmapSource source)
     {
-        if (source.PixelWidth > 30000 || source.PixelHeight > 30000 || (long)source.PixelWidth*source.PixelHeight > 64_000_000) throw new InvalidOperationException("Image exceeds 64 million pixels.");
+        if (source.PixelWidth > ImageFiles.MaximumEdge || source.PixelHeight > ImageFiles.MaximumEdge || (long)source.PixelWidth*source.PixelHeight > ImageFiles.MaximumPixels) throw new InvalidOperationException("Image exceeds 64 million pixels.");
         var current = Pixels(source);
         // The first frame seeds both the comparison buffer and the output.
         if (previous is null) { previous = current; output = (byte[])current.Clone(); width = source.PixelWidth; totalHeight = height = source.PixelHeight; Frames = 1; return (true, "first"); }
@@ -53,7 +54,7 @@ public sealed class ScrollStitcher
         // A second shift more than 2 rows away scoring within .15 of the best makes the match
         // ambiguous, as with repeating content.
         if (shift==0 || best > 7 || scores.Any(s=>Math.Abs(s.Shift-shift)>2 && s.Difference <= best + .15)) return (false, "overlap");
-        if (totalHeight+shift>30000 || (long)width*(totalHeight+shift)>64_000_000) return (false,"limit");
+        if (totalHeight+shift>ImageFiles.MaximumEdge || (long)width*(totalHeight+shift)>ImageFiles.MaximumPixels) return (false,"limit");
         var next=new byte[checked(width*(totalHeight+shift)*4)];
         int rowBytes=width*4;
         // The old footer rows are dropped. The new rows plus the current footer are appended. For

@@ -16,7 +16,7 @@ namespace SnapTray.UI;
 public sealed class PinWindow : Window
 {
     private const uint WdaNone = 0x0;
-    private const uint WdaExcludeFromCapture = 0x11;
+    internal const uint WdaExcludeFromCapture = 0x11;
     private const int GwlExStyle = -20;
     private const long WsExTransparent = 0x20;
 

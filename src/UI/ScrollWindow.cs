@@ -65,7 +65,7 @@ public sealed class ScrollWindow : Window
         previewHost.Child = preview;
         root.Children.Add(previewHost);
         Content = root;
-        SourceInitialized += (_, _) => { if (System.Environment.GetEnvironmentVariable("SNAPTRAY_UI_TEST") != "1") DesktopCapture.SetWindowDisplayAffinity(new WindowInteropHelper(this).Handle, 17); };
+        SourceInitialized += (_, _) => { if (System.Environment.GetEnvironmentVariable("SNAPTRAY_UI_TEST") != "1") DesktopCapture.SetWindowDisplayAffinity(new WindowInteropHelper(this).Handle, PinWindow.WdaExcludeFromCapture); };
         Loaded += (_, _) => { Left = Math.Max(0, SystemParameters.WorkArea.Right - Width - 20); Top = 20; timer.Start(); };
         Closed += (_, _) => { closed = true; timer.Stop(); };
         timer.Tick += Tick;
