@@ -91,8 +91,7 @@ public sealed class AnnotationSurface : FrameworkElement {
         var area = ImageArea; dc.DrawImage(Document.Source, area);
         dc.PushClip(new RectangleGeometry(area));
         dc.PushTransform(new TranslateTransform(area.X, area.Y)); dc.PushTransform(new ScaleTransform(Scale, Scale));
-        var selection = Document.Selection;
-        if(!selection.IsEmpty) dc.PushClip(new RectangleGeometry(Document.Selection));
+        if(!Document.Selection.IsEmpty) dc.PushClip(new RectangleGeometry(Document.Selection));
         // While an annotation is being moved, its draft takes its place in the list. A draft that
         // isn't replacing anything is a new drawing, so it is appended instead.
         var list = Document.Items.Select(a => _moving is not null && a.Id == _moving.Id ? (_draft ?? a) : a).ToList();

@@ -340,8 +340,7 @@ internal sealed class AnnotationToolbar : Border
         {
             // The index order must match the labels: white, black, transparent, light blue. The
             // copy made by `with` leaves the document's decoration unchanged until SetDecoration.
-            var d = _surface.Document.Decoration with { Background = _background.SelectedIndex switch { 1 => "#000000", 2 => "#00000000", 3 => "#E7EEFF", _ => "#FFFFFF" } };
-            ChangeDecoration(d);
+            ChangeDecoration(_surface.Document.Decoration with { Background = _background.SelectedIndex switch { 1 => "#000000", 2 => "#00000000", 3 => "#E7EEFF", _ => "#FFFFFF" } });
         };
         appearance.Children.Add(Property("背景", _background));
         _decorationPanel = new()

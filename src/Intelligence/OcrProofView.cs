@@ -28,7 +28,7 @@ internal sealed class OcrProofView : Viewbox
         var image = new Image { Source = source, Width = pixels.Width, Height = pixels.Height, Stretch = System.Windows.Media.Stretch.Fill }; AutomationProperties.SetAutomationId(image, "TextSourcePreview"); pixels.Children.Add(image);
         highlight = new Rectangle { Fill = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(65, 0, 195, 170)), Stroke = System.Windows.Media.Brushes.DarkCyan, IsHitTestVisible = false, Visibility = Visibility.Collapsed }; pixels.Children.Add(highlight);
         Child = pixels;
-        pixels.MouseLeftButtonDown += (_, e) => { var point = e.GetPosition(pixels); e.Handled = SelectWordAt(point); };
+        pixels.MouseLeftButtonDown += (_, e) => e.Handled = SelectWordAt(e.GetPosition(pixels));
         text.SelectionChanged += (_, _) => UpdateHighlight();
         // Each change goes through AdjustLinks separately, in ascending offset order, before the
         // highlight is recomputed.
