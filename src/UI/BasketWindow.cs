@@ -111,10 +111,10 @@ public sealed partial class BasketWindow:Window{
   contentRoot.RowDefinitions.Add(new(){Height=new GridLength(1,GridUnitType.Star)});contentRoot.RowDefinitions.Add(new(){Height=GridLength.Auto});contentRoot.RowDefinitions.Add(new(){Height=GridLength.Auto});
   var bar=new Grid{Margin=new Thickness(0,0,0,10)};bar.ColumnDefinitions.Add(new(){Width=new GridLength(1,GridUnitType.Star)});bar.ColumnDefinitions.Add(new(){Width=GridLength.Auto});contentRoot.Children.Add(bar);
   var heading=new StackPanel{VerticalAlignment=VerticalAlignment.Center};galleryHeading=Theme.Text("截图箱",22,true);heading.Children.Add(galleryHeading);bar.Children.Add(heading);
-  var importMenu=new StackPanel{Orientation=System.Windows.Controls.Orientation.Horizontal};Grid.SetColumn(importMenu,1);bar.Children.Add(importMenu);
-  var import=Dropdown("导入图片","import","ImportMenu");Menu(import.ContextMenu!,"导入图片",Import,"Import","import");Menu(import.ContextMenu!,"粘贴图片",Paste,"Paste","copy").InputGestureText="Ctrl+V";importMenu.Children.Add(import);
-  var capture=Command("区域截图","capture",()=>app.Capture("region"),"CaptureRegion",true);capture.ToolTip=app.Settings.CaptureKey;importMenu.Children.Add(capture);
-  var modes=Dropdown("截图方式","chevron-down","CaptureModes",true);modes.Background=Theme.Primary;modes.Foreground=Brushes.White;modes.BorderBrush=Theme.Blue;importMenu.Children.Add(modes);
+  var barActions=new StackPanel{Orientation=System.Windows.Controls.Orientation.Horizontal};Grid.SetColumn(barActions,1);bar.Children.Add(barActions);
+  var import=Dropdown("导入图片","import","ImportMenu");Menu(import.ContextMenu!,"导入图片",Import,"Import","import");Menu(import.ContextMenu!,"粘贴图片",Paste,"Paste","copy").InputGestureText="Ctrl+V";barActions.Children.Add(import);
+  var capture=Command("区域截图","capture",()=>app.Capture("region"),"CaptureRegion",true);capture.ToolTip=app.Settings.CaptureKey;barActions.Children.Add(capture);
+  var modes=Dropdown("截图方式","chevron-down","CaptureModes",true);modes.Background=Theme.Primary;modes.Foreground=Brushes.White;modes.BorderBrush=Theme.Blue;barActions.Children.Add(modes);
   Menu(modes.ContextMenu!,"窗口截图",()=>app.Capture("window"),"CaptureWindow","rectangle");Menu(modes.ContextMenu!,"当前屏幕",()=>app.Capture("full"),"CaptureFull","image");Menu(modes.ContextMenu!,"所有屏幕",()=>app.Capture("desktop"),"CaptureDesktop","grid");
   Menu(modes.ContextMenu!,"长截图",()=>app.Capture("scroll"),"CaptureScroll","import");Menu(modes.ContextMenu!,"取色",()=>app.Capture("color"),"CaptureColor","palette");Menu(modes.ContextMenu!,"再次截取上次区域",()=>app.Capture("repeat"),"RepeatRegion","capture");
   var toolbar=new Grid{Margin=new Thickness(2,0,0,10)};toolbar.ColumnDefinitions.Add(new(){Width=GridLength.Auto});toolbar.ColumnDefinitions.Add(new(){Width=new GridLength(1,GridUnitType.Star)});Grid.SetRow(toolbar,1);contentRoot.Children.Add(toolbar);
